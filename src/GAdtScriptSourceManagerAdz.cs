@@ -40,6 +40,11 @@ namespace Telvovio.Support.AdtScriptSourceManager
         protected Dictionary<string, string> _ZipFiles = new Dictionary<string, string>();
         #region public
 
+        static GAdtScriptSourceManagerAdz()
+        {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);//kódová stránka OEM pro DefaultEncoding
+        }
+
         public GAdtScriptSourceManagerAdz(string a_adz_file) : base()
         {
             if (!File.Exists(a_adz_file) )
