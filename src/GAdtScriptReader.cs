@@ -314,7 +314,7 @@ namespace Telvovio.Support.AdtScriptSourceManager
             this._script_reader.DiscardBufferedData();
             this._stream_position = a_position;
             this._stream_position_peek = a_position_peek;
-            this._script_reader.Peek();//vynucení číst bufferu
+            this._EndOfStream = this._script_reader.Peek() == -1;//vynucení číst bufferu
         }
         /// <summary>
         /// potřeba načítat token scripu ze souboru
