@@ -293,8 +293,9 @@ public class GAdtScriptSourceManagerGdz : GAdtScriptSourceManagerAdz, IGAdtScrip
 			_ZipArchive[adtFileName].Extract(memoryStream);
 			if (_HashFiles.ContainsKey(key))
 			{
-				// ComputeToHexa reads from the stream's current position, which follows the
-				// extracted data at this point.
+				// ComputeToHexa reads from the stream's current position, so the extracted data is
+				// rewound first.
+				memoryStream.Position = 0;
 				string hash = new GAdtHash().ComputeToHexa(memoryStream);
 				if (!hash.Equals(_HashFiles[key], StringComparison.OrdinalIgnoreCase))
 				{
@@ -324,6 +325,7 @@ public class GAdtScriptSourceManagerGdz : GAdtScriptSourceManagerAdz, IGAdtScrip
 		_ZipArchive[adtFileName].Extract(memoryStream);
 		if (_HashFiles.ContainsKey(key))
 		{
+			memoryStream.Position = 0;
 			string hash = new GAdtHash().ComputeToHexa(memoryStream);
 			if (!hash.Equals(_HashFiles[key], StringComparison.OrdinalIgnoreCase))
 			{
