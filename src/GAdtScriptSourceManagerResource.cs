@@ -42,7 +42,7 @@ public class GAdtScriptSourceManagerResource : GAdtScriptSourceManagerBase, IGAd
 		_scripts_path = a_path;
 		_MainFileScriptName = a_file_name;
 		string mainKey = Path.GetFileName(a_file_name).ToLower();
-		string prefix = _name_space;
+		string prefix = _name_space + ".";
 		if (_scripts_path != "")
 		{
 			// Folders in resource names are separated by dots, so the path separators are
@@ -52,9 +52,7 @@ public class GAdtScriptSourceManagerResource : GAdtScriptSourceManagerBase, IGAd
 			{
 				_scripts_path = _scripts_path.Substring(0, _scripts_path.Length - 1);
 			}
-			// When the path is empty the prefix has no trailing dot, so the remainder keeps a
-			// leading dot and fails the single-dot test below.
-			prefix = prefix + "." + _scripts_path + ".";
+			prefix = prefix + _scripts_path + ".";
 		}
 		prefix = prefix.ToLower();
 		_Scripts = new Dictionary<string, string>();
