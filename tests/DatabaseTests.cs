@@ -43,12 +43,7 @@ namespace Telvovio.Support.AdtScriptSourceManager.Tests
             using (GAdtScriptSourceManagerDb v_manager = new GAdtScriptSourceManagerDb(new GDatabase(v_connection), "pkg", false, true, false))
             {
                 Assert.Equal(("main.adt", "pkg"), (v_manager.MainFileScriptName, v_manager.AdzFileName));
-                using IGAdtScriptReader v_reader = v_manager.MakeAdtScriptReader("Main.adt");
-                Assert.Equal("a\r\nb", ReadAll(v_reader));
-                Assert.Equal("main.adt", v_reader.script_name);
-                using (StreamReader v_stream_reader = v_manager.MakeStreamReader("lib.adth"))
-                    Assert.Equal("lib", v_stream_reader.ReadToEnd());
-                Assert.Equal(Utf8("lib"), v_manager.ReadFileToBlob("lib.adth"));
+                AssertServes(v_manager, "Main.adt", "a\r\nb", "main.adt");
                 Assert.True(v_manager.ScriptExists("LIB.adth"));
                 Assert.False(v_manager.ScriptExists("none.adt"));
                 Assert.Equal(4, v_manager.GetScriptLength("main.adt"));
@@ -56,6 +51,9 @@ namespace Telvovio.Support.AdtScriptSourceManager.Tests
                 Assert.True(v_manager.ScriptToDisc(Path.Combine(v_dir, "lib.adth")));
                 Assert.Equal("lib", File.ReadAllText(Path.Combine(v_dir, "lib.adth")));
                 Fails(21370044, () => v_manager.MakeAdtScriptReader("none.adt"));
+                using (SqliteCommand v_delete = new SqliteCommand("DELETE FROM adt_script_file", v_connection))
+                    v_delete.ExecuteNonQuery();
+                Assert.Equal(Utf8("a\r\nb"), v_manager.ReadFileToBlob("main.adt"));
             }
             Assert.Equal(ConnectionState.Closed, v_connection.State);
         }

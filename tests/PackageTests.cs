@@ -20,12 +20,7 @@ namespace Telvovio.Support.AdtScriptSourceManager.Tests
             using GAdtScriptSourceManagerAdz v_manager = new GAdtScriptSourceManagerAdz(v_path);
             Assert.Equal("main.adt", v_manager.MainFileScriptName);
             Assert.Equal("scripts/Main.adt", v_manager.ZipFiles["main.adt"]);
-            using IGAdtScriptReader v_reader = v_manager.MakeAdtScriptReader("x/MAIN.adt");
-            Assert.Equal("a\r\nb", ReadAll(v_reader));
-            Assert.Equal("main.adt", v_reader.script_name);
-            using (StreamReader v_stream_reader = v_manager.MakeStreamReader("lib.adth"))
-                Assert.Equal("lib", v_stream_reader.ReadToEnd());
-            Assert.Equal(Utf8("lib"), v_manager.ReadFileToBlob("lib.adth"));
+            AssertServes(v_manager, "x/MAIN.adt", "a\r\nb", "main.adt");
             Assert.True(v_manager.ScriptExists("lib.adth"));
             Assert.False(v_manager.ScriptExists("none.adth"));
             Assert.Equal(4, v_manager.GetScriptLength("main.adt"));

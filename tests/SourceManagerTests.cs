@@ -18,13 +18,7 @@ namespace Telvovio.Support.AdtScriptSourceManager.Tests
             string v_path = WriteFile("main.adt", "a\r\nb");
             using GAdtScriptSourceManagerDisk v_manager = new GAdtScriptSourceManagerDisk(v_path);
             Assert.Equal(v_path, v_manager.MainFileScriptName);
-            using IGAdtScriptReader v_reader = v_manager.MakeAdtScriptReader(v_path);
-            Assert.Equal("a\r\nb", ReadAll(v_reader));
-            Assert.Equal(v_path, v_reader.script_name);
-            using (StreamReader v_stream_reader = v_manager.MakeStreamReader(v_path))
-                Assert.Equal("a\r\nb", v_stream_reader.ReadToEnd());
-            Assert.Equal(Utf8("a\r\nb"), v_manager.ReadFileToBlob(v_path));
-            Assert.True(v_manager.ScriptExists(v_path));
+            AssertServes(v_manager, v_path, "a\r\nb", v_path);
             Assert.False(v_manager.ScriptExists(v_path + "x"));
             Assert.True(v_manager.ScriptToDisc(v_path));
             Assert.Equal(File.GetLastWriteTime(v_path), v_manager.GetScriptLastWriteTime(v_path));
@@ -40,12 +34,7 @@ namespace Telvovio.Support.AdtScriptSourceManager.Tests
             string v_disk_path = WriteFile("disk.adth", "from disk");
             using GAdtScriptSourceManagerMemory v_manager = new GAdtScriptSourceManagerMemory(new Dictionary<string, string> { { "Main.adt", "x\r\ný" }, { "lib.adth", "z" } });
             Assert.Equal("Main.adt", v_manager.MainFileScriptName);
-            using IGAdtScriptReader v_reader = v_manager.MakeAdtScriptReader("main.adt");
-            Assert.Equal("x\r\ný", ReadAll(v_reader));
-            Assert.Equal("main.adt", v_reader.script_name);
-            using (StreamReader v_stream_reader = v_manager.MakeStreamReader("lib.adth"))
-                Assert.Equal("z", v_stream_reader.ReadToEnd());
-            Assert.Equal(Utf8("z"), v_manager.ReadFileToBlob("lib.adth"));
+            AssertServes(v_manager, "main.adt", "x\r\ný", "main.adt");
             Assert.True(v_manager.ScriptExists("LIB.adth"));
             Assert.False(v_manager.ScriptExists("disk.adth"));
             Assert.Equal(4, v_manager.GetScriptLength("main.adt"));
@@ -89,12 +78,7 @@ namespace Telvovio.Support.AdtScriptSourceManager.Tests
             string v_dir = TempDir();
             using GAdtScriptSourceManagerResource v_manager = new GAdtScriptSourceManagerResource(v_assembly, c_namespace, "Scripts", "main.adt");
             Assert.Equal("main.adt", v_manager.MainFileScriptName);
-            using IGAdtScriptReader v_reader = v_manager.MakeAdtScriptReader("Main.adt");
-            Assert.Equal("main\r\nscript", ReadAll(v_reader));
-            Assert.Equal("Main.adt", v_reader.script_name);
-            using (StreamReader v_stream_reader = v_manager.MakeStreamReader("lib.adth"))
-                Assert.Equal("lib", v_stream_reader.ReadToEnd());
-            Assert.Equal(Utf8("lib"), v_manager.ReadFileToBlob("lib.adth"));
+            AssertServes(v_manager, "Main.adt", "main\r\nscript", "Main.adt");
             Assert.True(v_manager.ScriptExists("lib.adth"));
             Assert.False(v_manager.ScriptExists("root.adt"));
             Assert.Equal(12, v_manager.GetScriptLength("main.adt"));

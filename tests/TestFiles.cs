@@ -43,6 +43,22 @@ namespace Telvovio.Support.AdtScriptSourceManager.Tests
             return Encoding.UTF8.GetBytes(a_text);
         }
 
+        /// <summary>
+        /// The manager serves the script under the name given through each of its reading members.
+        /// </summary>
+        public static void AssertServes(IGAdtScriptSourceManager a_manager, string a_name, string a_text, string a_script_name)
+        {
+            using (IGAdtScriptReader v_reader = a_manager.MakeAdtScriptReader(a_name))
+            {
+                Assert.Equal(a_text, ReadAll(v_reader));
+                Assert.Equal(a_script_name, v_reader.script_name);
+            }
+            using (StreamReader v_stream_reader = a_manager.MakeStreamReader(a_name))
+                Assert.Equal(a_text, v_stream_reader.ReadToEnd());
+            Assert.Equal(Utf8(a_text), a_manager.ReadFileToBlob(a_name));
+            Assert.True(a_manager.ScriptExists(a_name));
+        }
+
         public static string MakeZip(string a_file_name, string a_password, params (string name, byte[] content)[] a_entries)
         {
             string v_path = Path.Combine(TempDir(), a_file_name);
