@@ -52,26 +52,18 @@ namespace Telvovio.Support.AdtScriptSourceManager
                     _MainFileScriptName = v_file_name;
                 }
                 else if (v_file_name.EndsWith(".tst", StringComparison.OrdinalIgnoreCase))
-                {
-                    if (_TstFileName != "")
-                        throw new GAdtInvalidScriptException(21370037, 21300131, null, new string[] { a_ixs_gdt });
                     _TstFileName = v_file_name;
-                }
                 else if (v_file_name.EndsWith(".p7s", StringComparison.OrdinalIgnoreCase))
-                {
-                    if (_P7sFileName != "")
-                        throw new GAdtInvalidScriptException(21370038, 21300132, null, new string[] { a_ixs_gdt });
                     _P7sFileName = v_file_name;
-                }
             }
             if (a_all_to_memory)
                 _database.Disconnect(true);
             if (a_check_sign)
             {
                 if (_TstFileName == "")
-                    throw new GAdtInvalidScriptException(21370039, 21300133, null, new string[] { a_ixs_gdt });
+                    throw new GAdtInvalidScriptException(21370037, 21300131, null, new string[] { a_ixs_gdt });
                 if (_P7sFileName == "")
-                    throw new GAdtInvalidScriptException(21370040, 21300134, null, new string[] { a_ixs_gdt });
+                    throw new GAdtInvalidScriptException(21370038, 21300132, null, new string[] { a_ixs_gdt });
                 byte[] v_tst = this.ReadFileToBlob(_TstFileName);
                 byte[] v_p7s = this.ReadFileToBlob(_P7sFileName);
                 SignedCms v_signed_cms;
@@ -82,7 +74,7 @@ namespace Telvovio.Support.AdtScriptSourceManager
                 }
                 catch (Exception e)
                 {
-                    throw new GAdtInvalidScriptException(21370041, 21300136, null, new string[] { e.Message });
+                    throw new GAdtInvalidScriptException(21370039, 21300133, null, new string[] { e.Message });
                 }
                 try
                 {
@@ -90,11 +82,11 @@ namespace Telvovio.Support.AdtScriptSourceManager
                 }
                 catch (CryptographicException e)
                 {
-                    throw new GAdtInvalidScriptException(21370042, 21300137, null, new string[] { e.Message });
+                    throw new GAdtInvalidScriptException(21370040, 21300134, null, new string[] { e.Message });
                 }
                 catch (Exception e)
                 {
-                    throw new GAdtInvalidScriptException(21370043, 21300138, null, new string[] { e.Message });
+                    throw new GAdtInvalidScriptException(21370041, 21300136, null, new string[] { e.Message });
                 }
                 if (!GSignUtils.CheckSignThumbprint(v_tst, v_p7s, "0640396947a2378df1748db6e986123d9f950bc4"))
                     throw new GAdtCommandException(-13000, 21300160, null);
@@ -106,7 +98,7 @@ namespace Telvovio.Support.AdtScriptSourceManager
         {
             string v_file_name = Path.GetFileName(a_file_name).ToLower();
             if (!_Scripts.ContainsKey(v_file_name))
-                throw new GAdtInvalidArgumentException(21370109, 21300139, null, new string[] { a_file_name });
+                throw new GAdtInvalidArgumentException(21370042, 21300137, null, new string[] { a_file_name });
             if (_Scripts_Content.ContainsKey(v_file_name))
                 return _Scripts_Content[v_file_name];
             byte[] v_content = (byte[])_database.Select("SELECT content FROM adt_script_file WHERE ixs_gdt = @p0 AND file_name = @p1", _ixs_gdt, _Scripts[v_file_name])[0][0];
@@ -119,7 +111,7 @@ namespace Telvovio.Support.AdtScriptSourceManager
         {
             string v_file_name = Path.GetFileName(a_script_name).ToLower();
             if (!_Scripts_LastWriteTime.ContainsKey(v_file_name))
-                throw new GAdtInvalidArgumentException(21370110, 21300140, null, new string[] { a_script_name });
+                throw new GAdtInvalidArgumentException(21370043, 21300138, null, new string[] { a_script_name });
             return _Scripts_LastWriteTime[v_file_name];
         }
 

@@ -75,7 +75,7 @@ namespace Telvovio.Support.AdtScriptSourceManager.Tests
             Fails(21370034, () => new GAdtScriptSourceManagerDb(new GDatabase(MakeDatabase(("a.adt", Utf8("")))), "other", false, false, false));
             Fails(21370036, () => new GAdtScriptSourceManagerDb(new GDatabase(MakeDatabase(("a.adt", Utf8("")), ("b.adt", Utf8("")))), "pkg", false, false, false));
             byte[] v_tst = Utf8("[files]\r\n main.adt sha2=0bad\r\n");
-            Fails(21370040, () => new GAdtScriptSourceManagerDb(new GDatabase(MakeDatabase(("main.adt", Utf8("a")), ("pkg.tst", v_tst))), "pkg", false, false, true));
+            Fails(21370038, () => new GAdtScriptSourceManagerDb(new GDatabase(MakeDatabase(("main.adt", Utf8("a")), ("pkg.tst", v_tst))), "pkg", false, false, true));
             GDatabase v_signed = new GDatabase(MakeDatabase(("main.adt", Utf8("a")), ("pkg.tst", v_tst), ("pkg.p7s", Sign(v_tst))));
             Assert.Equal(-13000, Assert.Throws<GAdtCommandException>(() => new GAdtScriptSourceManagerDb(v_signed, "pkg", false, false, true)).error_number);
         }
