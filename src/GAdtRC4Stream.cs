@@ -61,11 +61,12 @@ namespace Telvovio.Support.AdtScriptSourceManager
 
         public override void Write(byte[] buffer, int offset, int count)
         {
+            byte[] encrypted = new byte[count];
             for (int i = 0; i < count; i++)
             {
-                buffer[offset + i] ^= this.GetKeyByte(this._position + i);
+                encrypted[i] = (byte)(buffer[offset + i] ^ this.GetKeyByte(this._position + i));
             }
-            this._baseStream.Write(buffer, offset, count);
+            this._baseStream.Write(encrypted, 0, count);
             this._position += count;
         }
 

@@ -92,7 +92,7 @@ namespace Telvovio.Support.AdtScriptSourceManager.Tests
             byte[] v_key = { 7, 1, 250 };
             byte[] v_plain = Encoding.ASCII.GetBytes("script text");
             MemoryStream v_store = new MemoryStream();
-            new GAdtRC4Stream(v_store, v_key).Write((byte[])v_plain.Clone(), 0, v_plain.Length);
+            new GAdtRC4Stream(v_store, v_key).Write(v_plain, 0, v_plain.Length);
             Assert.NotEqual(v_plain, v_store.ToArray());
 
             v_store.Position = 0;
