@@ -178,8 +178,8 @@ namespace Telvovio.Support.AdtScriptSourceManager
             if (_ZipFiles.ContainsKey(v_file_name))
             {
                 string v_key_name = this._ZipFiles[v_file_name];
-                string v_full_path = Path.GetDirectoryName(a_file_name);
-                this._ZipArchive[v_key_name].Extract(v_full_path, Ionic.Zip.ExtractExistingFileAction.OverwriteSilently);
+                using (FileStream v_file_stream = new FileStream(a_file_name, FileMode.Create, FileAccess.Write))
+                    this._ZipArchive[v_key_name].Extract(v_file_stream);
                 return true;
             }
             return false;

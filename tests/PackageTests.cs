@@ -26,7 +26,7 @@ namespace Telvovio.Support.AdtScriptSourceManager.Tests
             Assert.Equal(4, v_manager.GetScriptLength("main.adt"));
             Assert.InRange(v_manager.GetScriptLastWriteTime("main.adt").Value, DateTime.Now.AddMinutes(-5), DateTime.Now.AddMinutes(5));
             Assert.True(v_manager.ScriptToDisc(Path.Combine(v_dir, "lib.adth")));
-            Assert.Equal("lib", File.ReadAllText(Path.Combine(v_dir, "scripts", "lib.adth")));
+            Assert.Equal("lib", File.ReadAllText(Path.Combine(v_dir, "lib.adth")));
             Fails(21370022, () => v_manager.MakeAdtScriptReader("none.adt"));
 
             using GAdtScriptSourceManagerAdz v_adz = new GAdtScriptSourceManagerAdz(MakeZip("pkg.adz", "<ADZ_PASSWORD>", ("Main.adt", Utf8("a\r\nb"))));
