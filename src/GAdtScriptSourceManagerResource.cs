@@ -96,7 +96,7 @@ public class GAdtScriptSourceManagerResource : GAdtScriptSourceManagerBase, IGAd
 			if (_Scripts.ContainsKey(key))
 			{
 				string resourceName = _Scripts[key];
-				Stream stream = GAdtResourceReader.GetStream(_assembly, resourceName);
+				using Stream stream = GAdtResourceReader.GetStream(_assembly, resourceName);
 				MemoryStream memoryStream = new MemoryStream();
 				stream.CopyTo(memoryStream);
 				scriptReader = new GAdtScriptReader(memoryStream);
@@ -146,8 +146,8 @@ public class GAdtScriptSourceManagerResource : GAdtScriptSourceManagerBase, IGAd
 		if (_Scripts.ContainsKey(key))
 		{
 			string resourceName = _Scripts[key];
-			Stream stream = GAdtResourceReader.GetStream(_assembly, resourceName);
-			BinaryReader binaryReader = new BinaryReader(stream);
+			using Stream stream = GAdtResourceReader.GetStream(_assembly, resourceName);
+			using BinaryReader binaryReader = new BinaryReader(stream);
 			// The cast to int limits the blob to resources under 2 GB.
 			blob = binaryReader.ReadBytes((int)stream.Length);
 		}
@@ -157,7 +157,7 @@ public class GAdtScriptSourceManagerResource : GAdtScriptSourceManagerBase, IGAd
 			{
 				throw new GAdtInvalidScriptException(21370132, 21300177, null, new string[1] { a_file_name });
 			}
-			BinaryReader fileReader = new BinaryReader(new FileStream(a_file_name, FileMode.Open, FileAccess.Read, FileShare.Read));
+			using BinaryReader fileReader = new BinaryReader(new FileStream(a_file_name, FileMode.Open, FileAccess.Read, FileShare.Read));
 			blob = fileReader.ReadBytes((int)new FileInfo(a_file_name).Length);
 		}
 		return blob;
