@@ -84,7 +84,13 @@ namespace Telvovio.Support.AdtScriptSourceManager
             }
             catch (Ionic.Zip.BadPasswordException)
             {
+                this.Dispose();
                 throw new GAdtInvalidScriptException(21370108, 21300124, null, new string[] { a_adz_file });
+            }
+            catch (GAdtInvalidScriptException)
+            {
+                this.Dispose();
+                throw;
             }
         }
 
