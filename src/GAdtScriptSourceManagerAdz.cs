@@ -199,6 +199,8 @@ namespace Telvovio.Support.AdtScriptSourceManager
     public DateTime? GetScriptLastWriteTime(string a_script_name)
     {
       string v_file_name = a_script_name.ToLower();
+      if (_ScriptsDictionary.ContainsKey(v_file_name))
+        return null;
       v_file_name = Path.GetFileName(a_script_name).ToLower();
       if (!_ZipFiles.ContainsKey(v_file_name))
         throw new GAdtInvalidArgumentException(21370137, 21300125, null, new string[] { a_script_name });

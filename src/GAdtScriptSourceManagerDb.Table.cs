@@ -109,6 +109,8 @@ namespace Telvovio.Support.AdtScriptSourceManager
 
         public DateTime? GetScriptLastWriteTime(string a_script_name)
         {
+            if (_ScriptsDictionary.ContainsKey(a_script_name.ToLower()))
+                return null;
             string v_file_name = Path.GetFileName(a_script_name).ToLower();
             if (!_Scripts_LastWriteTime.ContainsKey(v_file_name))
                 throw new GAdtInvalidArgumentException(21370043, 21300138, null, new string[] { a_script_name });
