@@ -202,7 +202,7 @@ namespace Telvovio.Support.AdtScriptSourceManager
                 }
                 catch (Exception e)
                 {
-                    throw new GAdtInvalidScriptException(21370088, 21300190, null, new string[] { "a_file_name", e.Message });
+                    throw new GAdtInvalidScriptException(21370088, 21300190, null, new string[] { a_file_name, e.Message });
                 }
                 this._scriptreadertype = VSCRIPTREADERTYPE.MemoryStream;
                 this._script_name = a_file_name;

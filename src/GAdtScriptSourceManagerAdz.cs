@@ -281,7 +281,7 @@ namespace Telvovio.Support.AdtScriptSourceManager
             }
             catch (Exception e)
             {
-                throw new GAdtInvalidScriptException(21370093, 21300190, null, new string[] { "a_file_name", e.Message });
+                throw new GAdtInvalidScriptException(21370093, 21300190, null, new string[] { a_file_name, e.Message });
             }
             return true;
         }

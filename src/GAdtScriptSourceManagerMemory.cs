@@ -153,9 +153,8 @@ public class GAdtScriptSourceManagerMemory : GAdtScriptSourceManagerBase, IGAdtS
 
 	public long? GetScriptLength(string a_script_name)
 	{
-		// Looked up by the full lowercased name, not only the file name, unlike the other methods.
 		// The result counts characters, not bytes.
-		string key = a_script_name.ToLower();
+		string key = Path.GetFileName(a_script_name).ToLower();
 		if (_Scripts.ContainsKey(key))
 		{
 			return _Scripts[key].Length;
