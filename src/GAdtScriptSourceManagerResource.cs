@@ -146,7 +146,7 @@ public class GAdtScriptSourceManagerResource : GAdtScriptSourceManagerBase, IGAd
 		if (_Scripts.ContainsKey(key))
 		{
 			string resourceName = _Scripts[key];
-			using Stream stream = GAdtResourceReader.GetStream(_assembly, resourceName);
+			Stream stream = GAdtResourceReader.GetStream(_assembly, resourceName);
 			using BinaryReader binaryReader = new BinaryReader(stream);
 			// The cast to int limits the blob to resources under 2 GB.
 			blob = binaryReader.ReadBytes((int)stream.Length);
