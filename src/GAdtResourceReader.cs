@@ -13,7 +13,7 @@ namespace Telvovio.Support.AdtScriptSourceManager
             if (string.IsNullOrEmpty(a_namespace))
                 throw new ArgumentNullException("a_namespace");
             if (string.IsNullOrEmpty(name))
-                throw new ArgumentNullException("name"); ;
+                throw new ArgumentNullException("name");
             return GetStream(a_assembly, a_namespace + "." + name);
         }
 
@@ -22,7 +22,7 @@ namespace Telvovio.Support.AdtScriptSourceManager
             if (a_assembly == null)
                 throw new ArgumentNullException("a_assembly");
             if (string.IsNullOrEmpty(name))
-                throw new ArgumentNullException("name"); ;
+                throw new ArgumentNullException("name");
             return a_assembly.GetManifestResourceStream(name);
         }
     }

@@ -122,7 +122,7 @@ namespace Telvovio.Support.AdtScriptSourceManager
                 else
                     throw new GAdtInvalidArgumentException(21370048, 21300147, null, new string[] { a_file_name });
             }
-            Encoding v_file_encoding = GFileUtils.DetectEncoding(v_file_stream, true); ;
+            Encoding v_file_encoding = GFileUtils.DetectEncoding(v_file_stream, true);
             StreamReader v_file_reader = new StreamReader(v_file_stream, v_file_encoding, true);
             v_file_reader.Peek();//vynucení číst bufferu
             return v_file_reader;
