@@ -242,7 +242,7 @@ namespace Telvovio.Support.AdtScriptSourceManager
                 throw new EndOfStreamException("Interní chyba aplikace. Pokus o čtení znaku za koncem scriptu.");
             char v_znak = (char)v_int_znak;
             this._stream_position_peek += this._encoding.GetByteCount(new char[] { v_znak });
-            if ((int)v_znak == 160)//&nbsp;
+            if (v_znak == 160)//&nbsp;
                 v_znak = ' ';
             this._command_text_orig.Append(v_znak);
             this._akt_znak = v_znak;
@@ -256,12 +256,12 @@ namespace Telvovio.Support.AdtScriptSourceManager
                 if (this.Peek() == '\n' && !this._EndOfStream)
                 {
                     this._stream_position = this._stream_position_peek;
-                    ushort num = (ushort)this._script_reader.Read();
-                    if (num == 65535)
+                    int v_int_lf = this._script_reader.Read();
+                    if (v_int_lf == -1)
                         throw new EndOfStreamException("Interní chyba aplikace. Pokus o čtení znaku za koncem scriptu.");
-                    char c = Convert.ToChar((int)num);
-                    this._stream_position_peek += (long)this._encoding.GetByteCount(new char[] { c });
-                    this._command_text_orig.Append(c);
+                    char v_lf = (char)v_int_lf;
+                    this._stream_position_peek += this._encoding.GetByteCount(new char[] { v_lf });
+                    this._command_text_orig.Append(v_lf);
                     this._akt_char_num++;
                     if (this._script_reader.Peek() == -1)
                     {
@@ -302,7 +302,7 @@ namespace Telvovio.Support.AdtScriptSourceManager
                 else
                 {
                     v_return = (char)v_int;
-                    if ((int?)v_return == 160)
+                    if (v_return == 160)
                         v_return = ' ';
                 }
             }
