@@ -226,10 +226,7 @@ namespace Telvovio.Support.AdtScriptSourceManager
       string v_file_name = a_script_name.ToLower();
       if (_ScriptsDictionary.ContainsKey(v_file_name))
       {
-        using (MemoryStream v_file_stream = new MemoryStream(_ScriptsDictionary[v_file_name], false))
-        {
-          r_length = v_file_stream.Length;
-        }
+        r_length = _ScriptsDictionary[v_file_name].Length;
       }
       else
       {

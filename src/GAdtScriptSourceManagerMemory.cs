@@ -109,14 +109,9 @@ public class GAdtScriptSourceManagerMemory : GAdtScriptSourceManagerBase, IGAdtS
 
 	public byte[] ReadFileToBlob(string a_file_name)
 	{
-		byte[] blob;
 		// Throws KeyNotFoundException for names not held in memory; there is no disk fallback
 		// here.
-		using (MemoryStream memoryStream = new MemoryStream(Encoding.UTF8.GetBytes(_Scripts[Path.GetFileName(a_file_name).ToLower()])))
-		{
-			blob = memoryStream.ToArray();
-		}
-		return blob;
+		return Encoding.UTF8.GetBytes(_Scripts[Path.GetFileName(a_file_name).ToLower()]);
 	}
 
 	public bool ScriptExists(string a_file_name)
