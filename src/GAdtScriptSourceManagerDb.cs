@@ -37,10 +37,10 @@ namespace Telvovio.Support.AdtScriptSourceManager
 
         #endregion
 
-        private void ReadTstFile(byte[] v_buffer)
+        private void ReadTstFile(byte[] a_buffer)
         {
             bool v_in_files = false;
-            StreamReader v_tst_reader = new StreamReader(new MemoryStream(v_buffer), true);
+            StreamReader v_tst_reader = new StreamReader(new MemoryStream(a_buffer), true);
             while (v_tst_reader.Peek() >= 0)
             {
                 string v_line = v_tst_reader.ReadLine();

@@ -99,15 +99,15 @@ public class GAdtScriptSourceManagerGdz : GAdtScriptSourceManagerAdz, IGAdtScrip
 		}
 		try
 		{
-			byte[] a_buffer = ReadFileToBlob(_TstFileName);
-			byte[] a_signPkcs = ReadFileToBlob(_P7sFileName);
+			byte[] tstBuffer = ReadFileToBlob(_TstFileName);
+			byte[] p7sBuffer = ReadFileToBlob(_P7sFileName);
 			SignedCms signedCms = null;
 			try
 			{
 				// Detached mode: the .tst bytes are the signed content and the .p7s holds only the
 				// signature.
-				signedCms = new SignedCms(new ContentInfo(a_buffer), detached: true);
-				signedCms.Decode(a_signPkcs);
+				signedCms = new SignedCms(new ContentInfo(tstBuffer), detached: true);
+				signedCms.Decode(p7sBuffer);
 			}
 			catch (Exception ex)
 			{
@@ -129,13 +129,13 @@ public class GAdtScriptSourceManagerGdz : GAdtScriptSourceManagerAdz, IGAdtScrip
 			}
 			// The description is trusted only if the signing certificate matches this fixed
 			// thumbprint.
-			if (!GSignUtils.CheckSignThumbprint(a_buffer, a_signPkcs, "0640396947a2378df1748db6e986123d9f950bc4"))
+			if (!GSignUtils.CheckSignThumbprint(tstBuffer, p7sBuffer, "0640396947a2378df1748db6e986123d9f950bc4"))
 			{
 				throw new GAdtCommandException(-13000, 21300160, null);
 			}
 			// The description is parsed only after the signature and signer checks pass, so the
 			// hash table always comes from signed content.
-			ReadTstFile(a_buffer);
+			ReadTstFile(tstBuffer);
 		}
 		catch (BadPasswordException)
 		{
@@ -147,11 +147,11 @@ public class GAdtScriptSourceManagerGdz : GAdtScriptSourceManagerAdz, IGAdtScrip
 	/// Parses the INI-like description. [program] holds key=value metadata; [files] lists one file
 	/// per line with optional s=, c=, t= and sha2= fields.
 	/// </summary>
-	private void ReadTstFile(byte[] v_buffer)
+	private void ReadTstFile(byte[] a_buffer)
 	{
 		bool inProgramSection = false;
 		bool inFilesSection = false;
-		MemoryStream stream = new MemoryStream(v_buffer);
+		MemoryStream stream = new MemoryStream(a_buffer);
 		Encoding encoding = GFileUtils.DetectEncoding(stream, true);
 		StreamReader streamReader = new StreamReader(stream, encoding, detectEncodingFromByteOrderMarks: true);
 		while (streamReader.Peek() >= 0)
@@ -287,10 +287,10 @@ public class GAdtScriptSourceManagerGdz : GAdtScriptSourceManagerAdz, IGAdtScrip
 			{
 				throw new GAdtInvalidArgumentException(21370029, 21300169, null, new string[1] { a_file_name });
 			}
-			string adtFileName = _ZipFiles[key];
+			string entryFileName = _ZipFiles[key];
 			// The buffer is fixed at the uncompressed size and cannot grow during extraction.
-			MemoryStream memoryStream = new MemoryStream(new byte[_ZipArchive[adtFileName].UncompressedSize], writable: true);
-			_ZipArchive[adtFileName].Extract(memoryStream);
+			MemoryStream memoryStream = new MemoryStream(new byte[_ZipArchive[entryFileName].UncompressedSize], writable: true);
+			_ZipArchive[entryFileName].Extract(memoryStream);
 			if (_HashFiles.ContainsKey(key))
 			{
 				// ComputeToHexa reads from the stream's current position, so the extracted data is
@@ -320,9 +320,9 @@ public class GAdtScriptSourceManagerGdz : GAdtScriptSourceManagerAdz, IGAdtScrip
 		{
 			throw new GAdtInvalidArgumentException(21370031, 21300170, null, new string[1] { a_file_name });
 		}
-		string adtFileName = _ZipFiles[key];
-		MemoryStream memoryStream = new MemoryStream(new byte[_ZipArchive[adtFileName].UncompressedSize], writable: true);
-		_ZipArchive[adtFileName].Extract(memoryStream);
+		string entryFileName = _ZipFiles[key];
+		MemoryStream memoryStream = new MemoryStream(new byte[_ZipArchive[entryFileName].UncompressedSize], writable: true);
+		_ZipArchive[entryFileName].Extract(memoryStream);
 		if (_HashFiles.ContainsKey(key))
 		{
 			memoryStream.Position = 0;
