@@ -27,8 +27,8 @@ public interface IGAdtScriptSourceManager : IDisposable
 	bool ScriptToEditor(string a_file_name);
 
 	/// <summary>
-	/// The ScriptToMem, ScriptTextToMem and ScriptFromMem members are not implemented in the
-	/// classes shown, so they must come from the base class.
+	/// ScriptToMem, ScriptTextToMem and ScriptFromMem are implemented once, in
+	/// GAdtScriptSourceManagerBase, for every manager.
 	/// </summary>
 	bool ScriptToMem(string a_script_name, string a_file_name);
 
